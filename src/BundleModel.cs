@@ -10,7 +10,7 @@ namespace PocketTent
         /// Clones the wood floor material so the game's shader is kept; the white texture lets the
         /// color alone set the tint, and the normal map is removed so no wood relief shows.
         /// </summary>
-        private static Material Make(Color color)
+        internal static Material Make(Color color)
         {
             Material material = new Material(Jotunn.Managers.PrefabManager.Instance.GetPrefab(
                 "wood_floor").GetComponentInChildren<MeshRenderer>().sharedMaterial);
@@ -128,8 +128,8 @@ namespace PocketTent
                 // z.
                 for(int k=0;k<18;k++){float a=k*Mathf.PI/9,b=(k+1)*Mathf.PI/9;Rod(t,"Coiled hemp rope",P(a),P(b),.028f,rope);} }
             // The box covers the whole bundle, and its center height 0.28 matches the root offset.
-            BoxCollider collider=prefab.AddComponent<BoxCollider>();
-            collider.center=new Vector3(.03f,.28f,-.05f);collider.size=new Vector3(.65f,.56f,1.2f);
+            BoxCollider box=prefab.AddComponent<BoxCollider>();
+            box.center=new Vector3(.03f,.28f,-.05f);box.size=new Vector3(.65f,.56f,1.2f);
         }
     }
 }

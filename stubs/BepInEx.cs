@@ -1,0 +1,21 @@
+// Stand-in for BepInEx, the plug-in loader: the base class and attributes the plug-in carries, and the one call of
+// HarmonyX (the Harmony that BepInEx ships) that Lib.Harmony names otherwise.
+using System;
+using UnityEngine;
+
+namespace BepInEx
+{
+    public abstract class BaseUnityPlugin : MonoBehaviour { }
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public string GUID, Name, Version;
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+    }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute { public string DependencyGUID; public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID; }
+}
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions { public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id); }
+}
