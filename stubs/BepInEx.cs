@@ -7,13 +7,9 @@ namespace BepInEx
 {
     public abstract class BaseUnityPlugin : MonoBehaviour { }
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin : Attribute
-    {
-        public string GUID, Name, Version;
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
-    }
+    public sealed class BepInPlugin : Attribute { public BepInPlugin(string GUID, string Name, string Version) { } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency : Attribute { public string DependencyGUID; public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID; }
+    public sealed class BepInDependency : Attribute { public BepInDependency(string DependencyGUID) { } }
 }
 namespace HarmonyLib
 {

@@ -15,14 +15,10 @@ namespace Jotunn.Extensions
 }
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Patch }
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class NetworkCompatibilityAttribute : Attribute
-    {
-        public CompatibilityLevel EnforceModOnClients; public VersionStrictness EnforceSameVersion;
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { EnforceModOnClients = enforceMod; EnforceSameVersion = enforceVersion; }
-    }
+    public sealed class NetworkCompatibilityAttribute : Attribute { public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { } }
     public static class AssetUtils
     {
         // A PNG's width and height stand big-endian at bytes 16 and 20 of its header.
