@@ -164,7 +164,7 @@ public class TentTests
     {
         Pitch(0, 0); Vector3 room = Network.Room(0), entrance = Entrance(Pitched());
         Enter(); World.Relog();
-        Near(entrance, P.transform.position); Assert.False(Client.InsideRoom); Assert.Equal("Clear", EnvMan.instance.GetCurrentEnvironment().m_name);
+        Near(entrance, Game.instance.GetPlayerProfile().GetLogoutPoint().Value); Near(entrance, P.transform.position); Assert.False(Client.InsideRoom); Assert.Equal("Clear", EnvMan.instance.GetCurrentEnvironment().m_name);
 
         Enter(); Time.Run(2.5f); Game.instance.GetPlayerProfile().SetCustomSpawnPoint(P.transform.position);
         World.Die();
