@@ -177,6 +177,6 @@ namespace PocketTent
         private static class Recover
         { private static void Postfix(Player __instance) { if (__instance == Player.m_localPlayer) Client.Recover(__instance); } }
         private void OnDestroy()
-        { PrefabManager.OnVanillaPrefabsAvailable -= Register; harmony?.UnpatchSelf(); Client.Clear(); }
+        { PrefabManager.OnVanillaPrefabsAvailable -= Register; harmony?.UnpatchAll(Id); Client.Clear(); }
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for BepInEx, the plug-in loader: the base class and attributes the plug-in carries, and the one call of
-// HarmonyX (the Harmony that BepInEx ships) that Lib.Harmony names otherwise.
+// Stand-in for BepInEx, the plug-in loader: the base class and attributes the plug-in carries.
 using System;
 using UnityEngine;
 
@@ -10,8 +9,4 @@ namespace BepInEx
     public sealed class BepInPlugin : Attribute { public BepInPlugin(string GUID, string Name, string Version) { } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute { public BepInDependency(string DependencyGUID) { } }
-}
-namespace HarmonyLib
-{
-    public static class HarmonyXExtensions { public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id); }
 }
