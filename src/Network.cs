@@ -8,8 +8,8 @@ namespace PocketTent
 {
     public static class Network
     {
-        private const string Request = "selbedor.pockettent.request";
-        private const string Reply = "selbedor.pockettent.reply";
+        private const string Request = Plugin.Id + ".request";
+        private const string Reply = Plugin.Id + ".reply";
         public static long ServerId => ZRoutedRpc.instance == null
             ? 0 : (long)AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID").Invoke(ZRoutedRpc.instance, null);
 
@@ -46,14 +46,14 @@ namespace PocketTent
         {
             if (indexed) return;
             var zdos = new List<ZDO>();
-            int cursor = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PocketTentRecord", zdos, ref cursor)) { }
+            int cursor = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Plugin.Record, zdos, ref cursor)) { }
             foreach (var z in zdos)
             {
                 string id = z.GetString(Plugin.Key);
                 if (id.Length == 32) records[id] = z;
             }
             var exteriors = new List<ZDO>();
-            cursor = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("PocketTentExterior", exteriors, ref cursor)) { }
+            cursor = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Plugin.Exterior, exteriors, ref cursor)) { }
             foreach (var ex in exteriors)
             {
                 if (records.TryGetValue(ex.GetString(Plugin.Key), out ZDO record)) record.Set("shell", ex.m_uid);
@@ -158,7 +158,7 @@ namespace PocketTent
                     if (record == null)
                     {
                         if (records.Count >= 625) { Tell("Prototype room limit reached."); return; }
-                        var roomObject = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("PocketTentRecord"),
+                        var roomObject = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(Plugin.Record),
                             Room(records.Count), Quaternion.identity);
                         roomObject.SetActive(true);
                         record = roomObject.GetComponent<ZNetView>().GetZDO();
@@ -168,7 +168,7 @@ namespace PocketTent
                     record.Set("tentOwner", playerKey);
                     Terrain.Level(target);
                     Quaternion shellRot = action == 6 ? Quaternion.Euler(0, requestedRot.eulerAngles.y, 0) : Quaternion.identity;
-                    var shellObject = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("PocketTentExterior"),
+                    var shellObject = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(Plugin.Exterior),
                         target, shellRot);
                     shellObject.SetActive(true);
                     ZDO shell = shellObject.GetComponent<ZNetView>().GetZDO();
@@ -227,10 +227,10 @@ namespace PocketTent
                     }
                     ZDO sourceShell = ZDOMan.instance.GetZDO(record.GetZDOID("shell"));
                     Vector3 restore = sourceShell != null ? sourceShell.GetPosition() : entrance;
-                    GameObject bundlePrefab = ObjectDB.instance.GetItemPrefab("PocketTentBundle");
+                    GameObject bundlePrefab = ObjectDB.instance.GetItemPrefab(Plugin.Bundle);
                     ItemDrop.ItemData clone = bundlePrefab.GetComponent<ItemDrop>().m_itemData.Clone();
                     clone.m_dropPrefab = bundlePrefab; clone.m_stack = 1;
-                    clone.m_customData["selbedor.pockettent.id"] = requestedId;
+                    clone.m_customData[Plugin.Key] = requestedId;
                     ItemDrop.DropItem(clone, 1, entrance + Vector3.up * 0.3f, Quaternion.identity);
                     record.Set("deployed", false);
                     if (sourceShell != null) { sourceShell.SetOwner(ZNet.GetUID()); ZDOMan.instance.DestroyZDO(sourceShell); }

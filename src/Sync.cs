@@ -18,7 +18,7 @@ namespace PocketTent
         public static Vector3? Back; public static Vector3 Origin; static GameObject room;static float next=0;
         public static bool Travelling {get {return landing.HasValue;}}
         static Vector3? landing; static float landingStarted;
-        const string Recovery="selbedor.pockettent.recovery";
+        const string Recovery=Plugin.Id+".recovery";
         public static void Receive(long sender,ZPackage pkg) {
             // Every message carries type, id, two vectors and a text in this order, and all are
             // read before branching.
@@ -40,7 +40,7 @@ namespace PocketTent
             }
             // Only the pending item with a matching stored id is cleared; type 7 also removes it
             // from the inventory.
-            if(type==0||type==7){if(PendingCloth!=null&&PendingCloth.m_customData.TryGetValue("selbedor.pockettent.id",out string cloth)&&cloth==id){if(type==7)p.GetInventory().RemoveItem(PendingCloth);PendingCloth=null;}}
+            if(type==0||type==7){if(PendingCloth!=null&&PendingCloth.m_customData.TryGetValue(Plugin.Key,out string cloth)&&cloth==id){if(type==7)p.GetInventory().RemoveItem(PendingCloth);PendingCloth=null;}}
             if(type==1||type==12){
                 // Type 12 keeps the player where they stand. Type 1 lands 0.3 up and 7 back along
                 // z from the origin, inside the 10.2 bound.
@@ -70,7 +70,7 @@ namespace PocketTent
         public static void Recover(Player p) {
             // The room is rejoined in place only when the player respawned within 5 m of the
             // custom spawn point in a deployed room.
-            if(Network.InRoomBand(p.transform.position)){var prof=Game.instance.GetPlayerProfile();var zdo=Network.FindRoomAt(p.transform.position);if(prof.HaveCustomSpawnPoint()&&Vector3.Distance(prof.GetCustomSpawnPoint(),p.transform.position)<5f&&zdo!=null&&zdo.GetBool("deployed")){Clear();Id=zdo.GetString("selbedor.pockettent.id","");Origin=zdo.GetPosition();Back=zdo.GetVec3("entrance",Vector3.zero);room=Visual.Room(Origin);Network.Send(11,Id);return;}}
+            if(Network.InRoomBand(p.transform.position)){var prof=Game.instance.GetPlayerProfile();var zdo=Network.FindRoomAt(p.transform.position);if(prof.HaveCustomSpawnPoint()&&Vector3.Distance(prof.GetCustomSpawnPoint(),p.transform.position)<5f&&zdo!=null&&zdo.GetBool("deployed")){Clear();Id=zdo.GetString(Plugin.Key,"");Origin=zdo.GetPosition();Back=zdo.GetVec3("entrance",Vector3.zero);room=Visual.Room(Origin);Network.Send(11,Id);return;}}
             if(!p.m_customData.TryGetValue(Recovery,out string v))return;
             string[] parts=v.Split('|');Vector3? p0=null;
             // The saved entrance is used only with exactly three parts and while still in the room
