@@ -149,8 +149,8 @@ namespace PocketTent
                         requestedId = Guid.NewGuid().ToString("N"); record = null;
                     }
 
-                    Vector3 up = player.GetRotation() * Vector3.forward;
-                    Vector3 target = action == 6 ? requestedPos : playerPos + up * 4f;
+                    Vector3 forward = player.GetRotation() * Vector3.forward;
+                    Vector3 target = action == 6 ? requestedPos : playerPos + forward * 4f;
                     target.y = ZoneSystem.instance.GetGroundHeight(target);
                     if (Math.Abs(target.y - playerPos.y) > 3f || target.y < 31f)
                     { Tell("Find level, dry ground outside."); return; }

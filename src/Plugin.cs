@@ -52,12 +52,12 @@ namespace PocketTent
         }
         private static void AddNetworkPrefab(string name, bool exterior)
         {
-            var parent = new GameObject(name); parent.SetActive(false);
-            parent.AddComponent<ZNetView>().m_persistent = true;
-            if (exterior) { parent.AddComponent<TentBody>();
-                var structure = parent.AddComponent<Piece>(); structure.m_name="Bribevo's Tent"; structure.m_canBeRemoved=true; }
-            PrefabManager.Instance.AddPrefab(new CustomPrefab(parent, false));
-            parent.SetActive(true);
+            var prefab = new GameObject(name); prefab.SetActive(false);
+            prefab.AddComponent<ZNetView>().m_persistent = true;
+            if (exterior) { prefab.AddComponent<TentBody>();
+                var structure = prefab.AddComponent<Piece>(); structure.m_name="Bribevo's Tent"; structure.m_canBeRemoved=true; }
+            PrefabManager.Instance.AddPrefab(new CustomPrefab(prefab, false));
+            prefab.SetActive(true);
         }
 
         private static Sprite LoadIcon(string name)

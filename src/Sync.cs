@@ -72,12 +72,12 @@ namespace PocketTent
             // custom spawn point in a deployed room.
             if(Network.InRoomBand(p.transform.position)){var prof=Game.instance.GetPlayerProfile();var zdo=Network.FindRoomAt(p.transform.position);if(prof.HaveCustomSpawnPoint()&&Vector3.Distance(prof.GetCustomSpawnPoint(),p.transform.position)<5f&&zdo!=null&&zdo.GetBool("deployed")){Clear();Id=zdo.GetString(Plugin.Key,"");Origin=zdo.GetPosition();Back=zdo.GetVec3("entrance",Vector3.zero);room=Visual.Room(Origin);Network.Send(11,Id);return;}}
             if(!p.m_customData.TryGetValue(Recovery,out string v))return;
-            string[] parts=v.Split('|');Vector3? p0=null;
+            string[] parts=v.Split('|');Vector3? entrance=null;
             // The saved entrance is used only with exactly three parts and while still in the room
             // band; the key is dropped either way.
-            if(parts.Length==3&&Network.InRoomBand(p.transform.position))p0=new Vector3(float.Parse(parts[0],CultureInfo.InvariantCulture),float.Parse(parts[1],CultureInfo.InvariantCulture),float.Parse(parts[2],CultureInfo.InvariantCulture));
+            if(parts.Length==3&&Network.InRoomBand(p.transform.position))entrance=new Vector3(float.Parse(parts[0],CultureInfo.InvariantCulture),float.Parse(parts[1],CultureInfo.InvariantCulture),float.Parse(parts[2],CultureInfo.InvariantCulture));
             p.m_customData.Remove(Recovery);Clear();
-            if(p0.HasValue)Land(p,p0.Value);
+            if(entrance.HasValue)Land(p,entrance.Value);
         }
         static void Land(Player p,Vector3 at){landing=at;landingStarted=Time.unscaledTime;Move(p,at);}
         static void Move(Player p,Vector3 at){
