@@ -115,10 +115,10 @@ namespace PocketTent
                 Index();
                 records.TryGetValue(requestedId, out ZDO record);
                 Vector3 playerPos = player.GetPosition();
-                string requestedIdForReply = requestedId;
+                string originalId = requestedId;
                 void Tell(string diagnostic)
                 {
-                    LastDiagnostic = diagnostic; Respond(sender, 0, requestedIdForReply, Vector3.zero, Vector3.zero, diagnostic);
+                    LastDiagnostic = diagnostic; Respond(sender, 0, originalId, Vector3.zero, Vector3.zero, diagnostic);
                 }
 
                 if (action == 0 || action == 6)
@@ -132,7 +132,6 @@ namespace PocketTent
                     }
                     long playerKey = player.GetLong(ZDOVars.s_playerID);
                     if (playerKey == 0) return;
-                    string originalId = requestedId;
 
                     var rooms = records.Where(pair => pair.Value.GetLong("tentOwner") == playerKey).ToArray();
                     if (rooms.Any(pair => pair.Value.GetBool("deployed")))
@@ -225,15 +224,14 @@ namespace PocketTent
                     {
                         Tell("Someone is still inside. The tent cannot be packed."); return;
                     }
-                    ZDO sourceShell = ZDOMan.instance.GetZDO(record.GetZDOID("shell"));
-                    Vector3 restore = sourceShell != null ? sourceShell.GetPosition() : entrance;
+                    Vector3 restore = shell.GetPosition();
                     GameObject bundlePrefab = ObjectDB.instance.GetItemPrefab(Plugin.Bundle);
                     ItemDrop.ItemData clone = bundlePrefab.GetComponent<ItemDrop>().m_itemData.Clone();
                     clone.m_dropPrefab = bundlePrefab; clone.m_stack = 1;
                     clone.m_customData[Plugin.Key] = requestedId;
                     ItemDrop.DropItem(clone, 1, entrance + Vector3.up * 0.3f, Quaternion.identity);
                     record.Set("deployed", false);
-                    if (sourceShell != null) { sourceShell.SetOwner(ZNet.GetUID()); ZDOMan.instance.DestroyZDO(sourceShell); }
+                    shell.SetOwner(ZNet.GetUID()); ZDOMan.instance.DestroyZDO(shell);
                     Respond(0, 9, requestedId, restore, entrance);
                     Tell("Tent packed. Use the hammer to pitch it elsewhere.");
                 }
