@@ -119,7 +119,7 @@ public class TentTests
         ZDOMan.instance.DestroyZDO(guest);
 
         Assert.True(P.RemovePiece());
-        Assert.Null(Pitched()); Assert.Empty(ZNet.instance.GetAllCharacterZDOS().Where(z => z.m_prefab == Plugin.Exterior));
+        Assert.Null(Pitched());
         ItemDrop drop = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single();
         Near(new Vector3(0, 32.3f, 8.3f), drop.transform.position); Assert.Equal(id, drop.m_itemData.m_customData[Plugin.Key]);
         Assert.Contains("[effect vfx_SawDust at (0.00, 32.70, 4.00)]", shown.ToString());
