@@ -1,6 +1,4 @@
 using HarmonyLib;
-using Jotunn.Managers;
-using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 

@@ -8,11 +8,6 @@ namespace Jotunn
 {
     public static class Main { public const string ModGuid = "com.jotunn.jotunn"; }
 }
-namespace Jotunn.Extensions
-{
-    // The plug-in imports this namespace and calls none of it; a namespace only exists with a type in it.
-    internal static class GameObjectExtensions { }
-}
 namespace Jotunn.Utils
 {
     public enum CompatibilityLevel { EveryoneMustHaveMod }
