@@ -165,7 +165,7 @@ public interface Interactable
     bool Interact(Humanoid user, bool hold, bool alt);
     bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
-public class MessageHud { public enum MessageType { TopLeft = 1, Center = 2 } }
+public class MessageHud { public enum MessageType { Center } }
 public static class PrivateArea { public static bool CheckAccess(Vector3 point, float radius = 0, bool flash = true, bool wardCheck = false) => true; }
 public class EffectList
 {
