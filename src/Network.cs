@@ -216,8 +216,7 @@ namespace PocketTent
                     ZDO shell = ZDOMan.instance.GetZDO(record.GetZDOID("shell"));
                     if (shell == null) return;
                     Vector3 localPlayer = Quaternion.Inverse(shell.GetRotation()) * (playerPos - shell.GetPosition());
-                    if (new Bounds(new Vector3(0, 1.85f, 0.15f), new Vector3(5.2f, 3.8f, 7.4f))
-                        .SqrDistance(localPlayer) > 36f) return;
+                    if (TentBody.Box.SqrDistance(localPlayer) > 36f) return;
                     if (record.GetLong("tentOwner") != player.GetLong(ZDOVars.s_playerID))
                     { Tell("Only the tent owner can pack it."); return; }
                     if (Occupied(requestedId, record))

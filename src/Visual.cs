@@ -5,7 +5,7 @@ namespace PocketTent
     public static class Visual
     {
         /// <summary>
-        /// The tent from cubes, inside the box that the pack check uses (centre 0, 1.85, 0.15; size 5.2, 3.8, 7.4),
+        /// The tent from cubes, inside TentBody.Box,
         /// its opening towards +z. Walls 2 high, and a roof rising from them to a ridge at 3.65.
         /// </summary>
         public static void Tent(Transform root, bool solid)
