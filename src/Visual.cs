@@ -4,13 +4,15 @@ namespace PocketTent
 {
     public static class Visual
     {
+        private static readonly Color Canvas = new Color(0.6f, 0.42f, 0.24f), Dark = new Color(0.25f, 0.10f, 0.045f);
+
         /// <summary>
         /// The tent from cubes, inside TentBody.Box,
         /// its opening towards +z. Walls 2 high, and a roof rising from them to a ridge at 3.65.
         /// </summary>
         public static void Tent(Transform root, bool solid)
         {
-            Material canvas = BundleModel.Make(new Color(0.6f, 0.42f, 0.24f)), dark = BundleModel.Make(new Color(0.25f, 0.10f, 0.045f));
+            Material canvas = BundleModel.Make(Canvas), dark = BundleModel.Make(Dark);
             foreach (int side in new[] { -1, 1 })
             {
                 // Each roof panel runs from the wall top at x 2.55, y 2 to the ridge: 3.04 long at 32.9 degrees.
@@ -32,7 +34,7 @@ namespace PocketTent
         {
             GameObject room = new GameObject("Tent room"); room.transform.position = origin;
             Transform t = room.transform;
-            Material wall = BundleModel.Make(new Color(0.6f, 0.42f, 0.24f)), floor = BundleModel.Make(new Color(0.36f, 0.25f, 0.14f));
+            Material wall = BundleModel.Make(Canvas), floor = BundleModel.Make(new Color(0.36f, 0.25f, 0.14f));
             Cube(t, "Floor", new Vector3(0f, -0.1f, 0f), new Vector3(16.8f, 0.2f, 20.8f), floor, true);
             Cube(t, "Roof", new Vector3(0f, 7.6f, 0f), new Vector3(16.8f, 0.2f, 20.8f), wall, true);
             foreach (int side in new[] { -1, 1 })
@@ -40,7 +42,7 @@ namespace PocketTent
                 Cube(t, "Side wall", new Vector3(side * 8.3f, 3.75f, 0f), new Vector3(0.2f, 7.5f, 20.8f), wall, true);
                 Cube(t, "End wall", new Vector3(0f, 3.75f, side * 10.3f), new Vector3(16.8f, 7.5f, 0.2f), wall, true);
             }
-            Cube(t, "Exit", new Vector3(0f, 1.1f, -10.15f), new Vector3(1.6f, 2.2f, 0.1f), BundleModel.Make(new Color(0.25f, 0.10f, 0.045f)), true)
+            Cube(t, "Exit", new Vector3(0f, 1.1f, -10.15f), new Vector3(1.6f, 2.2f, 0.1f), BundleModel.Make(Dark), true)
                 .gameObject.AddComponent<Exit>();
             return room;
         }
